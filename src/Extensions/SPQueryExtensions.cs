@@ -3,14 +3,14 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using SPQueryToSql.ApplicationObjects.CAML;
-using CAML = SPQueryToSql.ApplicationObjects.CAML;
 using Microsoft.SharePoint;
 using Microsoft.SharePoint.Administration;
 using Microsoft.SharePoint.Linq;
-using Microsoft.SharePoint.Linq.Provider;
 
 namespace SPQueryToSql.Extensions
 {
+    using CAML = SPQueryToSql.ApplicationObjects.CAML;
+
     public static class SPQueryExtensions
     {
         public static string ToSQL(this SPQuery query, SPList list)

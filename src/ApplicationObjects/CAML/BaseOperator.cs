@@ -24,6 +24,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
     public FieldInfo FieldInfo;
 
     /// <summary>
+    /// One level of indent in the printed XML.
+    /// </summary>
+    protected readonly string tab = "    ";
+
+    /// <summary>
     /// Doubles single quotes so the text can sit inside a SQL string literal; for example O'Brien
     /// becomes O''Brien. Null is returned as null.
     /// </summary>
