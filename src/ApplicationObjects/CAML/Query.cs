@@ -31,10 +31,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         {
             PageIndex = 0;
 
-            var xml = string.Format("<View><ViewFields>{0}</ViewFields><Query>{1}</Query><QueryOptions>{2}</QueryOptions></View>",
+            var xml = string.Format("<View><ViewFields>{0}</ViewFields><Query>{1}</Query><QueryOptions><ViewAttributes {2} /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                 query.ViewFields,
                 query.Query,
-                string.Empty);
+                query.ViewAttributes,
+                query.RowLimit);
             Init(xml, list);
 
             if (query.Folder != null)
@@ -180,7 +181,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                                 string.Join(", ", listName.ToArray()),
                                 (OrderBy == null ? "tp_Ordering" : OrderBy.ToRowNumberSql(ListFields)));
 
-            var rows = personFields.Select(f => f.RowOrdinal).Distinct();
+            var rows = allFields.Select(f => f.RowOrdinal).Distinct();
             if (rows.Count() == 1)
             {
                 sb.AppendFormat("[dbo].[AllUserData] UserData_{0} (NOLOCK) ", rows.Min());
