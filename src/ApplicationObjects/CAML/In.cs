@@ -74,6 +74,15 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         }
 
         /// <summary>
+        /// Formats each value with the pattern ({0} the column, {1} the value's text), joined with OR
+        /// in parentheses, so a row matches if any value does.
+        /// </summary>
+        private string AnyValue(string format, Func<string, string> text)
+        {
+            return "(" + string.Join(" OR ", Values.Select(v => string.Format(format, FieldInfo.InternalName, text(v.Text))).ToArray()) + ")";
+        }
+
+        /// <summary>
         /// Obtém a representação da árvore, da operação CAML identado conforme a quantidade de tabulações informada pelo usuário.
         /// </summary>
         /// <param name="tabQnt">Quantidade de tabulações do item xml resultante.</param>
@@ -114,16 +123,16 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         {
             StringBuilder sqlOperator = new StringBuilder();
 
-            // Both lists are built for every field type, and each item is passed through the
-            // format returned by ValueFormat for that type. Numeric items are left bare only when
-            // they parse; the others are quoted.
-            string numericValues = string.Join(",",
-                Values.Select(v => string.Format(FieldInfo.Type.ValueFormat(), SqlNumber(v.Text))).ToArray());
+            // Both lists are built for every field type, in parentheses, and each item is passed
+            // through the format returned by ValueFormat for that type. Numeric items are left bare
+            // only when they parse; the others are quoted.
+            string numericValues = "(" + string.Join(",",
+                Values.Select(v => string.Format(FieldInfo.Type.ValueFormat(), SqlNumber(v.Text))).ToArray()) + ")";
 
-            // Every item here is quoted after its quotes are doubled. For example, the values a
-            // and b'c become 'a' and 'b''c' before formatting.
-            string stringValues = string.Join(",",
-                Values.Select(v => string.Format(FieldInfo.Type.ValueFormat(), "'" + SqlText(v.Text) + "'")).ToArray());
+            // Every item here has its quotes doubled, and ValueFormat quotes it. For example, the
+            // values a and b'c become 'a' and 'b''c'.
+            string stringValues = "(" + string.Join(",",
+                Values.Select(v => string.Format(FieldInfo.Type.ValueFormat(), SqlText(v.Text))).ToArray()) + ")";
 
             switch (FieldInfo.Type)
             {
@@ -133,8 +142,6 @@ namespace SPQueryToSql.ApplicationObjects.CAML
 
                 case Microsoft.SharePoint.SPFieldType.Text:
                     {
-                        // The list is inserted directly after IN, so any parentheses must come
-                        // from the ValueFormat pattern.
                         sqlOperator.AppendFormat("[{0}] IN {1}", FieldInfo.InternalName, stringValues);
                         break;
                     }
@@ -179,7 +186,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                     {
                         // Only the text TRUE, in any letter case, maps to 1; every other value
                         // maps to 0.
-                        sqlOperator.AppendFormat("[{0}] = {1}", FieldInfo.InternalName, (Value.Text.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase)) ? "1" : "0");
+                        sqlOperator.Append(AnyValue("[{0}] = {1}", t => t.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) ? "1" : "0"));
                         break;
                     }
 
@@ -213,13 +220,13 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                         {
                             // Stored values are matched with LIKE patterns around ";#" separators.
                             // A multi-value field uses a pattern open at both ends.
-                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE ';#%{1}%;#%;#'", FieldInfo.InternalName, SqlText(Value.Text));
+                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE ';#%{1}%;#%;#'", SqlText));
                         }
                         else
                         {
                             // [0-9] requires a digit before the text, matching entries stored as
                             // an id followed by ";#" and then the text.
-                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE ';#%[0-9]%;#{1};#'", FieldInfo.InternalName, SqlText(Value.Text));
+                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE ';#%[0-9]%;#{1};#'", SqlText));
                         }
 
                         break;
@@ -235,7 +242,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                     {
                         // The choice is matched anywhere between ";#" separators in the stored
                         // value.
-                        sqlOperator.AppendFormat("[{0}] LIKE '%;#%{1}%;#%'", FieldInfo.InternalName, SqlText(Value.Text));
+                        sqlOperator.Append(AnyValue("[{0}] LIKE '%;#%{1}%;#%'", SqlText));
                         break;
                     }
 
@@ -251,11 +258,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                         {
                             // A multi-value user field is matched with NOT LIKE, while a
                             // single-value field is matched with LIKE.
-                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", FieldInfo.InternalName, SqlText(Value.Text));
+                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", SqlText));
                         }
                         else
                         {
-                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", FieldInfo.InternalName, SqlText(Value.Text));
+                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", SqlText));
                         }
 
                         break;
