@@ -84,7 +84,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
           }
           else
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] NOT IKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
           }
 
           break;
