@@ -62,14 +62,14 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                 Where = new Where(whereObj, ListFields);
 
             var viewFieldsObj = xobj.Element("ViewFields");
-            if (viewFieldsObj != null)
+            if (viewFieldsObj != null && viewFieldsObj.HasElements)
                 ViewFields = new ViewFields(viewFieldsObj, ListFields);
 
-            var groupByObj = xobj.Element("GroupBy");
+            var groupByObj = queryEl.Element("GroupBy");
             if (groupByObj != null)
                 GroupBy = new GroupBy(groupByObj);
 
-            var orderByObj = xobj.Element("OrderBy");
+            var orderByObj = queryEl.Element("OrderBy");
             if (orderByObj != null)
                 OrderBy = new OrderBy(orderByObj);
 
@@ -118,7 +118,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
 
             var cfields = (ViewFields == null ? ListFields : ListFields.Where(f => ViewFields.Fields.Any(x => x.ID == f.Id)));
             var outputFields = cfields.Select(f => string.Format("[{0}]", f.InternalName)).ToArray();
-            var viewFields = (ViewFields == null ? ListFields : ListFields.Where(f => ViewFields.Fields.Any(x => x.ID == f.Id))).ToList();
+            var viewFields = (ViewFields == null ? ListFields : ListFields.Where(f => ViewFields.Fields.Any(x => x.ID == f.Id) || (OrderBy != null && OrderBy.FieldRefs.Any(x => x.Name == f.InternalName)))).ToList();
 
             var allFields = (Where == null) ? ListFields : Where.Operators.SelectMany(o => o.UsedFields).Union(viewFields).Where(f => f != null).Distinct().ToList();
 
@@ -188,7 +188,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             }
             else
             {
-                sb.Append(string.Join(Environment.NewLine, rows.Select(r => string.Format("[dbo].[AllUserData]) UserData_{0} (NOLOCK)", r)).ToArray()));
+                sb.Append(string.Join(" CROSS JOIN ", rows.Select(r => string.Format("[dbo].[AllUserData] UserData_{0} (NOLOCK)", r)).ToArray()) + " ");
             }
 
 
@@ -206,7 +206,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             {
                 var r1 = arrow[i];
                 var r2 = arrow[i + 1];
-                sb.AppendFormat(" AND UserData_{0}.Id=UserData_{1}.Id AND UserData_{0}.ListId=UserData_{1}.ListId", r1, r2);
+                sb.AppendFormat(" AND UserData_{0}.tp_ID=UserData_{1}.tp_ID AND UserData_{0}.tp_ListId=UserData_{1}.tp_ListId", r1, r2);
             }
 
 
@@ -237,9 +237,9 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                 {
                     var rootFolder = RootFolder.Replace("'", "''");
                     if (QueryOptions.ViewAttributes.Scope == "Recursive")
-                        sb.AppendFormat(" AND ([RootFolder] LIKE '%{0}/%' AND RootFolder IS NOT LIKE '%{1}/%/%')", rootFolder, rootFolder);
+                        sb.AppendFormat(" AND ([FileDirRef] LIKE '%{0}/%' AND [FileDirRef] NOT LIKE '%{1}/%/%')", rootFolder, rootFolder);
                     else if (QueryOptions.ViewAttributes.Scope == "RecursiveAll")
-                        sb.AppendFormat(" AND ([RootFolder] LIKE '%{0}/%')", rootFolder);
+                        sb.AppendFormat(" AND ([FileDirRef] LIKE '%{0}/%')", rootFolder);
                 }
 
                 if (QueryOptions.ViewAttributes.Scope == "FilesOnly")
@@ -253,7 +253,8 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                     if (PageSize == 0)
                         PageSize = Convert.ToUInt32(QueryOptions.RowLimit.Value);
 
-                    sb.AppendFormat(" AND ([ROWNUMBER] BETWEEN {0} AND {1})", PageIndex * PageSize + 1, (PageIndex + 1) * PageSize);
+                    if (PageSize > 0)
+                        sb.AppendFormat(" AND ([ROWNUMBER] BETWEEN {0} AND {1})", PageIndex * PageSize + 1, (PageIndex + 1) * PageSize);
                 }
             }
 
@@ -266,8 +267,8 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                 case SelectMode.Fields:
                     if (OrderBy != null)
                     {
-                        var orderFields = (from lf in ListFields
-                                           join vf in ViewFields.Fields on lf.InternalName equals vf.Name
+                        var orderFields = (from vf in OrderBy.FieldRefs
+                                           join lf in ListFields on vf.Name equals lf.InternalName
                                            select vf).ToArray();
 
                         if (orderFields.Any())
