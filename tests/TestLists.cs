@@ -9,7 +9,8 @@ using Xunit;
 namespace SPQueryToSql.Tests
 {
     /// <summary>
-    /// Sets up SharePoint's part with the stand-in: a web whose list has ID, Title and Qty fields
+    /// Sets up SharePoint's part with the stand-in: a web whose list has ID, Title (text), Qty
+    /// (integer), Due (date), Cat (lookup to the Title of a second list) and Owner (user) fields
     /// </summary>
     internal static class TestLists
     {
@@ -17,11 +18,17 @@ namespace SPQueryToSql.Tests
         {
             var web = new SPWeb(new SPSite(Guid.NewGuid()));
             SPContext.Current = new SPContext(web);
+            var categories = new SPList();
+            web.Lists.Add(categories);
+            categories.Fields.Add(Field("Title", SPFieldType.Text, "ColName='nvarchar1' RowOrdinal='0'"));
             var list = new SPList();
             web.Lists.Add(list);
             list.Fields.Add(Field("ID", SPFieldType.Counter, "ColName='tp_ID' RowOrdinal='0'"));
             list.Fields.Add(Field("Title", SPFieldType.Text, "ColName='nvarchar1' RowOrdinal='0'"));
             list.Fields.Add(Field("Qty", SPFieldType.Integer, "ColName='int1' RowOrdinal='0'"));
+            list.Fields.Add(Field("Due", SPFieldType.DateTime, "ColName='datetime1' RowOrdinal='0'"));
+            list.Fields.Add(Field("Cat", SPFieldType.Lookup, "ColName='int2' RowOrdinal='0' List='" + categories.ID.ToString("B") + "' ShowField='Title'"));
+            list.Fields.Add(Field("Owner", SPFieldType.User, "ColName='int3' RowOrdinal='0'"));
             foreach (var field in more)
                 list.Fields.Add(field);
             return list;
