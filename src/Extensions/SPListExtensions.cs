@@ -49,7 +49,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>Count of items</returns>
         public static int Count(this SPList list, SPView view)
         {
-            string viewCaml = string.Format("<View>{0}{1}<QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
+            string viewCaml = string.Format("<View>{0}<Query>{1}</Query><QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                                              view.ViewFields.SchemaXml, view.Query, view.Scope, view.RowLimit);
 
             var query = new SPQueryToSql.ApplicationObjects.CAML.Query(viewCaml, list);
@@ -88,7 +88,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>If true, the SPList have items</returns>
         public static bool Any(this SPList list, SPView view)
         {
-            string viewCaml = string.Format("<View>{0}{1}<QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
+            string viewCaml = string.Format("<View>{0}<Query>{1}</Query><QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                                              view.ViewFields.SchemaXml, view.Query, view.Scope, view.RowLimit);
 
             var query = new SPQueryToSql.ApplicationObjects.CAML.Query(viewCaml, list);
@@ -116,7 +116,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>Random Id</returns>
         public static int RandomId(this SPList list, SPView view)
         {
-            string viewCaml = string.Format("<View>{0}{1}<QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
+            string viewCaml = string.Format("<View>{0}<Query>{1}</Query><QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                                              view.ViewFields.SchemaXml, view.Query, view.Scope, view.RowLimit);
 
             var query = new SPQueryToSql.ApplicationObjects.CAML.Query(viewCaml, list);
@@ -168,7 +168,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>Result of SQL execution</returns>
         public static DataTable ToDataTable(this SPList list, SPQuery spQuery, uint pageIndex, uint pageSize)
         {
-            string viewCaml = string.Format("<View>{0}{1}<QueryOptions><ViewAttributes {2} /><RowLimit>{3}</RowLimit></QueryOptions></View>",
+            string viewCaml = string.Format("<View><ViewFields>{0}</ViewFields><Query>{1}</Query><QueryOptions><ViewAttributes {2} /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                                              spQuery.ViewFields, spQuery.Query, spQuery.ViewAttributes, spQuery.RowLimit);
 
             var query = new SPQueryToSql.ApplicationObjects.CAML.Query(viewCaml, list)
@@ -190,7 +190,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>Result of SQL execution</returns>
         public static DataTable ToDataTable(this SPList list, SPView view, uint pageIndex, uint pageSize)
         {
-            string viewCaml = string.Format("<View>{0}{1}<QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
+            string viewCaml = string.Format("<View>{0}<Query>{1}</Query><QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                                              view.ViewFields.SchemaXml, view.Query, view.Scope, view.RowLimit);
 
             var query = new SPQueryToSql.ApplicationObjects.CAML.Query(viewCaml, list)
@@ -213,7 +213,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>List of items parsed of an SPList filtered by an SPView</returns>
         public static IEnumerable<T> ToEntityList<T>(this SPList list, SPView view, uint pageIndex, uint pageSize)
         {
-            string viewCaml = string.Format("<View>{0}{1}<QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
+            string viewCaml = string.Format("<View>{0}<Query>{1}</Query><QueryOptions><ViewAttributes Scope=\"{2}\" /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                                              view.ViewFields.SchemaXml, view.Query, view.Scope, view.RowLimit);
             var query = new SPQueryToSql.ApplicationObjects.CAML.Query(viewCaml, list)
             {
@@ -232,7 +232,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>List of items parsed of an SPList filtered by an SPQuery</returns>
         public static IEnumerable<T> ToEntityList<T>(this SPList list, SPQuery spQuery, uint pageIndex, uint pageSize)
         {
-            string viewCaml = string.Format("<View>{0}{1}<QueryOptions><ViewAttributes {2} /><RowLimit>{3}</RowLimit></QueryOptions></View>",
+            string viewCaml = string.Format("<View><ViewFields>{0}</ViewFields><Query>{1}</Query><QueryOptions><ViewAttributes {2} /><RowLimit>{3}</RowLimit></QueryOptions></View>",
                                              spQuery.ViewFields, spQuery.Query, spQuery.ViewAttributes, spQuery.RowLimit);
             var query = new SPQueryToSql.ApplicationObjects.CAML.Query(viewCaml, list)
             {
