@@ -448,9 +448,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         {
             var res = new List<T>();
 
-            var web = SPContext.Current.Web;
-            var sp = web.Lists[ListId];
-            var dt = sp.ToDataTable();
+            var dt = ToDataTable();
 
             foreach (DataRow r in dt.Rows)
             {
@@ -501,7 +499,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                             else
                             {
                                 var val = r[columnAttribute.Name];
-                                if (val != null)
+                                if (val != DBNull.Value)
                                 {
                                     field.SetValue(obj, r[columnAttribute.Name]);
                                 }
