@@ -6,6 +6,9 @@ using Microsoft.SharePoint;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using Xunit;
 
+// The tests set process-wide state: SPContext.Current and the content database's connection string.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SPQueryToSql.Tests
 {
     /// <summary>
