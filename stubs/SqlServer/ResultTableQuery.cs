@@ -77,7 +77,7 @@ namespace SqlServerStandIn
             foreach (var column in output)
                 result.Columns.Add(Name(column), IsWhole(OutputType(held, Name(column))) ? typeof(int) : typeof(string));
             foreach (var row in rows)
-                result.Rows.Add(output.Select(c => Output(row[Name(c)], result.Columns[output.IndexOf(c)].DataType)).ToArray());
+                result.Rows.Add(output.Select((c, i) => Output(row[Name(c)], result.Columns[i].DataType)).ToArray());
             return result;
         }
 
