@@ -79,11 +79,15 @@ namespace SPQueryToSql.Tests
         public void ToDataTable_loads_the_matching_rows_and_view_columns_a_page_at_a_time()
         {
             var table = this.list.ToDataTable(this.View(MoreThanSix));
-            var secondPage = this.list.ToDataTable(Where(MoreThanSix), 1, 2);
+            var mostFirst = Where("<Gt><FieldRef Name='Qty'/><Value Type='Integer'>0</Value></Gt>");
+            mostFirst.Query += "<OrderBy><FieldRef Name='Qty' Ascending='FALSE'/></OrderBy>";
+            var firstPage = this.list.ToDataTable(mostFirst, 0, 2);
+            var secondPage = this.list.ToDataTable(mostFirst, 1, 2);
 
             Assert.Equal(new[] { "FileDirRef", "Qty", "Title" }, table.Columns.Cast<DataColumn>().Select(c => c.ColumnName));
             Assert.Equal(new[] { "Banana", "Avocado" }, table.Rows.Cast<DataRow>().Select(r => r["Title"]));
-            Assert.Equal(new[] { "Avocado" }, secondPage.Rows.Cast<DataRow>().Select(r => r["Title"]));
+            Assert.Equal(new[] { "Banana", "Avocado" }, firstPage.Rows.Cast<DataRow>().Select(r => r["Title"]));
+            Assert.Equal(new[] { "Apple" }, secondPage.Rows.Cast<DataRow>().Select(r => r["Title"]));
         }
 
         [Fact]

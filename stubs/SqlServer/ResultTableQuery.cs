@@ -20,7 +20,7 @@ namespace SqlServerStandIn
 
         /// <summary>
         /// Runs `WITH ResultTable AS (SELECT ... AS column, ...) SELECT ... FROM ResultTable [WHERE ...] [ORDER BY ...]`
-        /// over the held rows; ROWNUMBER is a row's 1-based position among them
+        /// over the held rows; ROWNUMBER numbers them as the WITH clause's ROW_NUMBER() OVER(ORDER BY ...) does
         /// </summary>
         public static DataTable Run(string sql, DataTable held)
         {
@@ -40,20 +40,19 @@ namespace SqlServerStandIn
             if (table == null || !Same(table.SchemaObject.BaseIdentifier.Value, cte.ExpressionName.Value))
                 throw Unsupported("a SELECT from anything but " + cte.ExpressionName.Value);
 
-            var columns = ((QuerySpecification)cte.QueryExpression).SelectElements.OfType<SelectScalarExpression>()
-                                                                    .Where(e => e.ColumnName != null)
-                                                                    .Select(e => e.ColumnName.Value)
-                                                                    .ToList();
+            var selected = ((QuerySpecification)cte.QueryExpression).SelectElements.OfType<SelectScalarExpression>()
+                                                                     .Where(e => e.ColumnName != null)
+                                                                     .ToList();
+            var columns = selected.Select(e => e.ColumnName.Value).ToList();
             var named = new ColumnNames();
             outer.Accept(named);
             var invalid = named.Names.FirstOrDefault(n => !columns.Any(c => Same(c, n)));
             if (invalid != null)
                 throw new SqlServerError(207, "Invalid column name '" + invalid + "'.");
 
-            var rows = Enumerable.Range(0, held.Rows.Count)
-                                 .Select(i => new Row(held, i))
-                                 .Where(r => outer.WhereClause == null || Test(outer.WhereClause.SearchCondition, r) == true)
-                                 .ToList();
+            var rows = Numbered(held, selected)
+                               .Where(r => outer.WhereClause == null || Test(outer.WhereClause.SearchCondition, r) == true)
+                               .ToList();
 
             var result = new DataTable();
             if (outer.SelectElements.Count == 1 && IsCount(outer.SelectElements[0]))
@@ -79,6 +78,38 @@ namespace SqlServerStandIn
             foreach (var row in rows)
                 result.Rows.Add(output.Select((c, i) => Output(row[Name(c)], result.Columns[i].DataType)).ToArray());
             return result;
+        }
+
+        /// <summary>
+        /// The held rows in their order, ROWNUMBER numbering them in the order of ROW_NUMBER() OVER(ORDER BY ...):
+        /// each column that the OVER names is read under the ResultTable column that selects it; ties, and a
+        /// column that nothing selects, keep the held order
+        /// </summary>
+        private static List<Row> Numbered(DataTable held, List<SelectScalarExpression> selected)
+        {
+            var rows = Enumerable.Range(0, held.Rows.Count).Select(i => new Row(held, i)).ToList();
+            var call = selected.Where(e => Same(e.ColumnName.Value, RowNumber)).Select(e => e.Expression as FunctionCall).FirstOrDefault();
+            var over = call == null || call.OverClause == null || call.OverClause.OrderByClause == null
+                ? new List<ExpressionWithSortOrder>()
+                : call.OverClause.OrderByClause.OrderByElements;
+            var order = (from element in over
+                         let source = element.Expression as ColumnReferenceExpression
+                         let column = selected.FirstOrDefault(e => source != null && e.Expression is ColumnReferenceExpression
+                                                                   && Same(Name((ColumnReferenceExpression)e.Expression), Name(source)))
+                         where column != null
+                         select new ExpressionWithSortOrder { Expression = Column(column.ColumnName.Value), SortOrder = element.SortOrder }).ToList();
+
+            var numbered = order.Count == 0 ? rows : Order(rows, order);
+            for (var i = 0; i < numbered.Count; i++)
+                numbered[i].Number = i + 1;
+            return rows;
+        }
+
+        private static ColumnReferenceExpression Column(string name)
+        {
+            var column = new ColumnReferenceExpression { MultiPartIdentifier = new MultiPartIdentifier() };
+            column.MultiPartIdentifier.Identifiers.Add(new Identifier { Value = name });
+            return column;
         }
 
         private static bool IsCount(SelectElement element)
@@ -308,6 +339,7 @@ namespace SqlServerStandIn
         {
             private readonly DataTable table;
             public readonly int Position;
+            public int Number;
 
             public Row(DataTable table, int position)
             {
@@ -320,7 +352,7 @@ namespace SqlServerStandIn
                 get
                 {
                     if (Same(name, RowNumber))
-                        return this.Position + 1;
+                        return this.Number;
                     var column = this.table.Columns[name];
                     return column == null || this.table.Rows[this.Position].IsNull(column) ? null : this.table.Rows[this.Position][column];
                 }
