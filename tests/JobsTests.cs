@@ -109,15 +109,22 @@ namespace SPQueryToSql.Tests
             Assert.Equal(102, exception.Number);
         }
 
-        public class Product
+        public class Record
         {
             private string title;
+
+            public string Name { get { return this.title; } }
+        }
+
+        // Title's storage field is declared on the base class, before the fields declared here
+        public class Product : Record
+        {
             private int? qty;
             private int categoryId;
             private string category;
 
             [Column(Name = "Title", Storage = "title")]
-            public string Title { get { return this.title; } }
+            public string Title { get { return this.Name; } }
 
             [Column(Name = "Qty", Storage = "qty")]
             public int? Qty { get { return this.qty; } }

@@ -46,7 +46,7 @@ namespace SPQueryToSql.ApplicationObjects
 
                 SPList lookupList = web.Lists.GetList(lookupListId, false);
 
-                this.LookupFieldInternalName = element.AttributeValueString("ShowField", string.Empty);
+                this.LookupFieldInternalName = element.AttributeValueString("ShowField", "Title");
 
                 SPField lookupField = lookupList.Fields.GetFieldByInternalName(this.LookupFieldInternalName);
 

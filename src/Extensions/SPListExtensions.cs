@@ -284,7 +284,7 @@ namespace SPQueryToSql.Extensions
             if (string.IsNullOrEmpty(queryFields))
                 return fields;
 
-            XElement xElement = XElement.Parse(queryFields);
+            XElement xElement = XElement.Parse("<ViewFields>" + queryFields + "</ViewFields>");
 
             IEnumerable<string> fieldsByName = xElement.Elements().Where(e => e.Attribute("Name") != null).Select(x => x.Attribute("Name").Value);
             List<Guid> fiedlsById = xElement.Elements().Where(e => e.Attribute("ID") != null && e.Attribute("Name") == null).Select(x => new Guid(x.Attribute("ID").Value)).ToList();

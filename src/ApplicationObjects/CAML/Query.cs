@@ -157,7 +157,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                 }
                 else
                 {
-                    var fSQL = " OUTER APPLY (SELECT CONVERT(NVARCHAR(10), UserData.tp_Id) + ';#' + CONVERT(NVARCHAR(MAX), UserData.[{1}]) + ';#' FROM [dbo].[AllUserData] UserData (NOLOCK) WHERE UserData.tp_DeleteTransactionId = 0x  AND UserData.tp_IsCurrentVersion = 1 AND UserData.tp_ListId = '{0}' AND UserData.[{3}] IS NOT NULL AND UserData_{4}.tp_ID = UserData.[tp_ID]) [Lookup_{2}](Val)";
+                    var fSQL = " OUTER APPLY (SELECT CONVERT(NVARCHAR(10), UserData.tp_Id) + ';#' + CONVERT(NVARCHAR(MAX), UserData.[{1}]) + ';#' FROM [dbo].[AllUserData] UserData (NOLOCK) WHERE UserData.tp_DeleteTransactionId = 0x  AND UserData.tp_IsCurrentVersion = 1 AND UserData.tp_ListId = '{0}' AND UserData_{4}.[{3}] IS NOT NULL AND UserData_{4}.[{3}] = UserData.[tp_ID]) [Lookup_{2}](Val)";
 
                     viewColumns.Add(f, string.Format(fSQL, f.LookupListId.ToString("B"), f.LookupFieldColumn, f.InternalName, f.ColumnName, f.RowOrdinal));
                 }
@@ -172,8 +172,8 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                 }
                 else
                 {
-                    var fSQL = " OUTER APPLY (SELECT CASE WHEN EXISTS(SELECT TOP 1 1 FROM [dbo].[UserInfo] WHERE [tp_SiteID] = '{0}' AND tp_Id = UserData_{2}.tp_ID) THEN (SELECT TOP 1 CONVERT(NVARCHAR(10), tp_Id) + ';#' + tp_Title + ';#' FROM [dbo].[UserInfo] WHERE [tp_SiteID] = '{0}' AND tp_Id = UserData_{2}.tp_ID) ELSE (SELECT TOP 1 CONVERT(NVARCHAR(10), ID) + ';#' + Title + ';#' FROM [dbo].[Groups] WHERE [SiteId] = '{0}' AND ID = UserData_{2}.tp_ID) END FOR XML PATH('')) [User_{1}](Val)";
-                    whereColumns.Add(f, string.Format(fSQL, f.SiteId.ToString("B"), f.InternalName, f.RowOrdinal));
+                    var fSQL = " OUTER APPLY (SELECT CASE WHEN EXISTS(SELECT TOP 1 1 FROM [dbo].[UserInfo] WHERE [tp_SiteID] = '{0}' AND tp_Id = UserData_{2}.[{3}]) THEN (SELECT TOP 1 CONVERT(NVARCHAR(10), tp_Id) + ';#' + tp_Title + ';#' FROM [dbo].[UserInfo] WHERE [tp_SiteID] = '{0}' AND tp_Id = UserData_{2}.[{3}]) ELSE (SELECT TOP 1 CONVERT(NVARCHAR(10), ID) + ';#' + Title + ';#' FROM [dbo].[Groups] WHERE [SiteId] = '{0}' AND ID = UserData_{2}.[{3}]) END FOR XML PATH('')) [User_{1}](Val)";
+                    whereColumns.Add(f, string.Format(fSQL, f.SiteId.ToString("B"), f.InternalName, f.RowOrdinal, f.ColumnName));
                 }
             }
 
@@ -462,15 +462,16 @@ namespace SPQueryToSql.ApplicationObjects.CAML
 
                     foreach (ColumnAttribute columnAttribute in attributeList)
                     {
-                        var field = t.GetField(columnAttribute.Storage, BindingFlags.Instance | BindingFlags.NonPublic);
+                        var declaringType = t;
+                        var field = declaringType.GetField(columnAttribute.Storage, BindingFlags.Instance | BindingFlags.NonPublic);
                         while (field == null)
                         {
-                            t = t.BaseType;
-                            if (t == null)
+                            declaringType = declaringType.BaseType;
+                            if (declaringType == null)
                             {
                                 break;
                             }
-                            field = t.GetField(columnAttribute.Storage, BindingFlags.Instance | BindingFlags.NonPublic);
+                            field = declaringType.GetField(columnAttribute.Storage, BindingFlags.Instance | BindingFlags.NonPublic);
                         }
                         if (field != null)
                         {
