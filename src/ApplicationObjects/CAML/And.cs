@@ -140,7 +140,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
       }
       else
       {
-        var strOthers = this.Operators.First().ToSql(query);
+        var strOthers = string.Join(" AND ", this.Operators.Take(this.Operators.Count - 1).Select(o => o.ToSql(query)).ToArray());
         var strLast = this.Operators.Last().ToSql(query);
 
         // The parentheses keep this AND grouped when the result is placed inside an outer

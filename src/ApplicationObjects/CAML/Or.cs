@@ -209,9 +209,9 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             }
             else
             {
-                // Only the first and last children are combined. For children A, B and C, the
-                // result is (A OR C).
-                string left = Operators.First().ToSql(query);
+                // Every child but the last goes on the left. For children A, B and C, the result
+                // is (A OR B OR C).
+                string left = string.Join(" OR ", Operators.Take(Operators.Count - 1).Select(o => o.ToSql(query)).ToArray());
                 string right = Operators.Last().ToSql(query);
 
                 // The parentheses keep the OR grouped when this clause is placed inside an AND.
