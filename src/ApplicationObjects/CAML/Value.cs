@@ -40,7 +40,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             this.Type = element.AttributeValueString("Type", string.Empty);
             if (element.Element("Today") != null)
             {
-                Text = SPUtility.CreateISO8601DateTimeFromSystemDateTime(DateTime.Today);
+                Text = SPUtility.CreateISO8601DateTimeFromSystemDateTime(DateTime.Today.AddDays(element.Element("Today").AttributeValueInt("OffsetDays", 0)));
             }
             else if (element.Element("Now") != null)
             {
@@ -88,7 +88,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             else
                 text.Append(">");
 
-            text.Append(Text);
+            text.Append(System.Security.SecurityElement.Escape(Text));
 
             text.Append("</Value>");
             text.Append(Environment.NewLine);
