@@ -57,10 +57,6 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             {
                 case "SPWEB.ALLUSERS":
                     {
-                        // The EXISTS clause matches a stored "id;#title;#" value against active
-                        // UserInfo rows of the site. The site id is formatted with braces by
-                        // ToString("B").
-                        sqlOperator.AppendFormat("EXISTS (SELECT TOP 1 1 FROM dbo.UserInfo WHERE CONVERT(NVARCHAR(10), tp_ID) + ';#' + tp_Title + ';#' = ResultTable.[{0}] AND tp_SiteID = '{1}' AND tp_IsActive = 1)", FieldInfo.InternalName, FieldInfo.SiteId.ToString("B"));
                         break;
                     }
 
@@ -80,19 +76,21 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                     }
             }
 
-            // This EXISTS clause is appended whatever Type is, so for SPWeb.AllUsers it appears
-            // twice in a row.
+            // The EXISTS clause, appended once whatever Type is, matches a stored "id;#title;#"
+            // value against active UserInfo rows of the site. The site id is formatted with braces
+            // by ToString("B").
             sqlOperator.AppendFormat("EXISTS (SELECT TOP 1 1 FROM dbo.UserInfo WHERE CONVERT(NVARCHAR(10), tp_ID) + ';#' + tp_Title + ';#' = ResultTable.[{0}] AND tp_SiteID = '{1}' AND tp_IsActive = 1)", FieldInfo.InternalName, FieldInfo.SiteId.ToString("B"));
 
-            // A second clause based on the field type is appended straight after the EXISTS text,
-            // with no separator between them.
+            // A second clause based on the field type follows the EXISTS text, joined with AND.
+            sqlOperator.Append(" AND ");
             switch (this.FieldInfo.Type)
             {
                 case Microsoft.SharePoint.SPFieldType.Invalid:
-                case Microsoft.SharePoint.SPFieldType.AllDayEvent: break;
+                case Microsoft.SharePoint.SPFieldType.AllDayEvent: sqlOperator.Append("1=1"); break;
 
                 case Microsoft.SharePoint.SPFieldType.Text:
                     {
+                        sqlOperator.Append("1=1");
                         break;
                     }
 
@@ -164,7 +162,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                         break;
                     }
 
-                // Unlisted types append "1=1" directly after the EXISTS text.
+                // Unlisted types append "1=1" after the EXISTS text.
                 default: sqlOperator.Append("1=1"); break;
             }
 
