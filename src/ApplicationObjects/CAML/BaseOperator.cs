@@ -91,6 +91,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
           sb.Append("[ContentTypeId] IN (");
 
           var cis = @in.Values.Select(v => query.ContentTypes.FirstOrDefault(x => x.Name.Equals(v.Text, StringComparison.InvariantCultureIgnoreCase)))
+                  .Where(c => c != null)
                   .Select(c => c.Id)
                   .ToArray();
 
