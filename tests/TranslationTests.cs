@@ -1,3 +1,4 @@
+using System;
 using Microsoft.SharePoint;
 using SPQueryToSql.Extensions;
 using Xunit;
@@ -53,8 +54,9 @@ namespace SPQueryToSql.Tests
         [InlineData("<Contains><FieldRef Name='ID'/><Value Type='Counter'>7</Value></Contains>", "[ID] = 7")]
         [InlineData("<IsNull><FieldRef Name='Due'/></IsNull>", "[Due] IS NULL")]
         [InlineData("<IsNotNull><FieldRef Name='Qty'/></IsNotNull>", "[Qty] IS NOT NULL")]
-        [InlineData("<And><Eq><FieldRef Name='Title'/><Value Type='Text'>a</Value></Eq><Or><Gt><FieldRef Name='Qty'/><Value Type='Integer'>1</Value></Gt><IsNull><FieldRef Name='Due'/></IsNull></Or></And>",
-                    "([Title] = 'a' AND ([Qty] > 1 OR [Due] IS NULL))")]
+        [InlineData("<And><Eq><FieldRef Name='Title'/><Value Type='Text'>a</Value></Eq><Or><Gt><FieldRef Name='Qty'/><Value Type='Integer'>1</Value></Gt><IsNull><FieldRef Name='Due'/></IsNull>"
+                    + "<Lt><FieldRef Name='Qty'/><Value Type='Integer'>0</Value></Lt></Or><IsNotNull><FieldRef Name='Title'/></IsNotNull></And>",
+                    "([Title] = 'a' AND ([Qty] > 1 OR [Due] IS NULL OR [Qty] < 0) AND [Title] IS NOT NULL)")]
         public void ToSQL_translates_each_comparison_operator_and_their_nesting(string where, string predicate)
         {
             Assert.Equal(predicate, Predicate(where));
@@ -84,18 +86,37 @@ namespace SPQueryToSql.Tests
         }
 
         [Fact]
-        public void ToSQL_matches_lookup_and_user_fields_by_id_or_by_text()
+        public void ToSQL_matches_lookup_user_boolean_multi_choice_and_date_fields()
         {
-            var team = TestLists.Field("Team", SPFieldType.User, "ColName='int4' RowOrdinal='0' Mult='TRUE'");
-            var sql = Sql("<And><Eq><FieldRef Name='Cat' LookupId='TRUE'/><Value Type='Lookup'>3</Value></Eq>"
-                        + "<Or><Eq><FieldRef Name='Owner' LookupId='TRUE'/><Value Type='Integer'>5</Value></Eq>"
-                        + "<Or><BeginsWith><FieldRef Name='Team'/><Value Type='Text'>Ann</Value></BeginsWith>"
-                        + "<Contains><FieldRef Name='Team'/><Value Type='Text'>Bo</Value></Contains></Or></Or></And>", team);
+            var list = TestLists.Items(TestLists.Field("Team", SPFieldType.User, "ColName='int4' RowOrdinal='0' Mult='TRUE'"),
+                                       TestLists.Field("Done", SPFieldType.Boolean, "ColName='bit1' RowOrdinal='0'"),
+                                       TestLists.Field("Colors", SPFieldType.MultiChoice, "ColName='ntext1' RowOrdinal='0'"));
+            // A lookup with no ShowField shows the Title of its list, here the list itself
+            list.Fields.Add(TestLists.Field("Tags", SPFieldType.Lookup, "ColName='int5' RowOrdinal='0' Mult='TRUE' List='" + list.ID.ToString("B") + "'"));
+            var query = new SPQuery { ViewFields = "<FieldRef Name='Title'/>", Query = "<Where><And>"
+                + "<Eq><FieldRef Name='Cat' LookupId='TRUE'/><Value Type='Lookup'>3</Value></Eq>"
+                + "<Eq><FieldRef Name='Tags' LookupId='TRUE'/><Value Type='Lookup'>3</Value></Eq>"
+                + "<Eq><FieldRef Name='Done'/><Value Type='Boolean'>1</Value></Eq>"
+                + "<Eq><FieldRef Name='Colors'/><Value Type='MultiChoice'>Red</Value></Eq>"
+                + "<Eq><FieldRef Name='Due'/><Value Type='DateTime'><Today OffsetDays='-1'/></Value></Eq>"
+                + "<Neq><FieldRef Name='Owner' LookupId='TRUE'/><Value Type='Integer'>5</Value></Neq>"
+                + "<Neq><FieldRef Name='Owner'/><Value Type='User'>Ann</Value></Neq>"
+                + "<Or><BeginsWith><FieldRef Name='Team'/><Value Type='Text'>Ann</Value></BeginsWith>"
+                + "<BeginsWith><FieldRef Name='Team' LookupId='TRUE'/><Value Type='Integer'>7</Value></BeginsWith></Or>"
+                + "<Contains><FieldRef Name='Team'/><Value Type='Text'>Bo</Value></Contains>"
+                + "<Contains><FieldRef Name='Team' LookupId='TRUE'/><Value Type='Integer'>8</Value></Contains>"
+                + "<In><FieldRef Name='Team'/><Values><Value Type='User'>Cy</Value></Values></In>"
+                + "</And></Where>" };
 
-            Assert.Contains("([Cat] LIKE '%3%;#%;#' AND ([Owner] LIKE '5%;#%' OR ([Team] NOT LIKE '%;#%[0-9]%;#Ann;#%' OR "
-                          + "[Team] NOT LIKE '%;#%[0-9]%;#Bo;#%' OR [Team] NOT LIKE '%[0-9]%;#Bo;#%')))", sql);
-            Assert.Contains("[Lookup_Cat].Val [Cat]", sql);
-            Assert.Contains("[User_Owner].Val [Owner]", sql);
+            var sql = TestLists.Parsed(query.ToSQL(list));
+
+            Assert.Contains("WHERE ([Cat] LIKE '%3%;#%;#' AND ([Tags] LIKE '%;#%3%;#%;#%' OR [Tags] LIKE '3;#%') AND [Done] = 1 AND [Colors] LIKE '%;#Red;#%' AND "
+                          + "[Due] = '" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "T00:00:00Z' AND [Owner] NOT LIKE '%5;#%' AND [Owner] NOT LIKE '[0-9]%;#Ann' AND "
+                          + "([Team] LIKE '%;#%[0-9]%;#Ann;#%' OR [Team] LIKE '%;#%7%;#%;#%') AND ([Team] LIKE '%;#%[0-9]%;#Bo;#%' OR [Team] LIKE '%[0-9]%;#Bo;#%') AND "
+                          + "([Team] LIKE '%;#%8%;#%;#%' OR [Team] LIKE '%8%;#%;#%') AND ([Team] LIKE '%;#%[0-9]%;#Cy;#%'))", sql);
+            Assert.Contains("UserData_0.[int2] IS NOT NULL AND UserData_0.[int2] = UserData.[tp_ID]) [Lookup_Cat](Val)", sql);
+            Assert.Contains("CONVERT(NVARCHAR(MAX), UserData.[nvarchar1]) + ';#' FROM [dbo].[AllUserDataJunctions]", sql);
+            Assert.Contains("[tp_SiteID] = '" + list.ParentWeb.Site.ID.ToString("B") + "' AND tp_Id = UserData_0.[int3])", sql);
             Assert.Contains("[User_Team](Val)", sql);
         }
 

@@ -80,11 +80,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         case SPFieldType.User:
           if (this.FieldRef.LookupId ?? false)
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] NOT LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
           }
           else
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
           }
 
           break;

@@ -60,11 +60,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
           // instead of the id.
           if (this.FieldRef.LookupId ?? false)
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%{1}%;#%;#%' OR [{0}] LIKE '%{1}%;#%;#%'" : "[{0}] LIKE ';#%{1}%;#%;#'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%{1}%;#%;#%' OR [{0}] LIKE '%{1}%;#%;#%')" : "[{0}] LIKE ';#%{1}%;#%;#'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
           }
           else
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] LIKE '%[0-9]%;#{1};#%'" : "[{0}] LIKE ';#%[0-9]%;#{1};#'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] LIKE '%[0-9]%;#{1};#%')" : "[{0}] LIKE ';#%[0-9]%;#{1};#'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
           }
           break;
 
@@ -85,11 +85,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         case SPFieldType.User:
           if (this.FieldRef.LookupId ?? false)
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] NOT LIKE '%;#%{1}%;#%;#%' OR [{0}] NOT LIKE '%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%{1}%;#%;#%' OR [{0}] LIKE '%{1}%;#%;#%')" : "[{0}] LIKE '%{1};#%'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
           }
           else
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] NOT LIKE '%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] LIKE '%[0-9]%;#{1};#%')" : "[{0}] LIKE '[0-9]%;#{1}'", this.FieldInfo.InternalName, EscapeSql(this.Value.Text));
           }
           break;
 

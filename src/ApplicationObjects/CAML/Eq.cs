@@ -68,8 +68,8 @@ namespace SPQueryToSql.ApplicationObjects.CAML
           break;
 
         case SPFieldType.Boolean:
-          // Only "TRUE", in any case, maps to 1. Any other text, including "1", maps to 0.
-          sb.AppendFormat("[{0}] = {1}", columnName, this.Value.Text.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) ? "1" : "0");
+          // "TRUE", in any case, and "1" map to 1. Any other text maps to 0.
+          sb.AppendFormat("[{0}] = {1}", columnName, this.Value.Text.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) || this.Value.Text == "1" ? "1" : "0");
           break;
 
         case SPFieldType.Number:
@@ -96,11 +96,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
           // match.
           if (this.FieldRef.LookupId ?? false)
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%{1}%;#%;#%' OR [{0}] LIKE '%[0-9]%;#{1};#%'" : "[{0}] LIKE '%{1}%;#%;#'", columnName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%{1}%;#%;#%' OR [{0}] LIKE '{1};#%')" : "[{0}] LIKE '%{1}%;#%;#'", columnName, EscapeSql(this.Value.Text));
           }
           else
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] LIKE '%[0-9]%;#{1};#%'" : "[{0}] LIKE '%[0-9]%;#{1};#'", columnName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] LIKE '%[0-9]%;#{1};#%')" : "[{0}] LIKE '%[0-9]%;#{1};#'", columnName, EscapeSql(this.Value.Text));
           }
           break;
 
@@ -111,7 +111,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         // Multi-choice values are ;#-delimited, so equality is written as a LIKE that finds the
         // value between delimiters.
         case SPFieldType.MultiChoice:
-          sb.AppendFormat("[{0}] LIKE '%;#%{1}%;#%'", columnName, EscapeSql(this.Value.Text));
+          sb.AppendFormat("[{0}] LIKE '%;#{1};#%'", columnName, EscapeSql(this.Value.Text));
           break;
 
         case SPFieldType.Calculated:
@@ -121,11 +121,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         case SPFieldType.User:
           if (this.FieldRef.LookupId ?? false)
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%{1}%;#%;#%' OR [{0}] LIKE '%{1}%;#%;#%'" : "[{0}] LIKE '{1}%;#%'", columnName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%{1}%;#%;#%' OR [{0}] LIKE '%{1}%;#%;#%')" : "[{0}] LIKE '{1}%;#%'", columnName, EscapeSql(this.Value.Text));
           }
           else
           {
-            sb.AppendFormat(this.FieldInfo.IsMulti ? "[{0}] LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] LIKE '%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", columnName, EscapeSql(this.Value.Text));
+            sb.AppendFormat(this.FieldInfo.IsMulti ? "([{0}] LIKE '%;#%[0-9]%;#{1};#%' OR [{0}] LIKE '%[0-9]%;#{1};#%')" : "[{0}] LIKE '[0-9]%;#{1}'", columnName, EscapeSql(this.Value.Text));
           }
           break;
 

@@ -184,9 +184,9 @@ namespace SPQueryToSql.ApplicationObjects.CAML
 
                 case Microsoft.SharePoint.SPFieldType.Boolean:
                     {
-                        // Only the text TRUE, in any letter case, maps to 1; every other value
+                        // The text TRUE, in any letter case, and 1 map to 1; every other value
                         // maps to 0.
-                        sqlOperator.Append(AnyValue("[{0}] = {1}", t => t.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) ? "1" : "0"));
+                        sqlOperator.Append(AnyValue("[{0}] = {1}", t => t.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) || t == "1" ? "1" : "0"));
                         break;
                     }
 
@@ -240,9 +240,9 @@ namespace SPQueryToSql.ApplicationObjects.CAML
 
                 case Microsoft.SharePoint.SPFieldType.MultiChoice:
                     {
-                        // The choice is matched anywhere between ";#" separators in the stored
+                        // The choice is matched whole, between two ";#" separators in the stored
                         // value.
-                        sqlOperator.Append(AnyValue("[{0}] LIKE '%;#%{1}%;#%'", SqlText));
+                        sqlOperator.Append(AnyValue("[{0}] LIKE '%;#{1};#%'", SqlText));
                         break;
                     }
 
@@ -256,13 +256,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                     {
                         if (FieldRef.LookupId != null && FieldRef.LookupId == true)
                         {
-                            // A multi-value user field is matched with NOT LIKE, while a
-                            // single-value field is matched with LIKE.
-                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", SqlText));
+                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", SqlText));
                         }
                         else
                         {
-                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", SqlText));
+                            sqlOperator.Append(AnyValue((FieldInfo.IsMulti) ? "[{0}] LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", SqlText));
                         }
 
                         break;

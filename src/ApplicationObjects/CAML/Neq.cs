@@ -93,8 +93,8 @@ namespace SPQueryToSql.ApplicationObjects.CAML
 
                 case Microsoft.SharePoint.SPFieldType.Boolean:
                     {
-                        // Only TRUE, in any letter case, maps to 1; any other text maps to 0.
-                        sqlOperator.AppendFormat("[{0}] <> {1}", FieldInfo.InternalName, (Value.Text.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase)) ? "1" : "0");
+                        // TRUE, in any letter case, and 1 map to 1; any other text maps to 0.
+                        sqlOperator.AppendFormat("[{0}] <> {1}", FieldInfo.InternalName, (Value.Text.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) || Value.Text == "1") ? "1" : "0");
                         break;
                     }
 
@@ -144,7 +144,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                     {
                         // A row is excluded when the choice appears between ";#" separators
                         // anywhere in the stored value.
-                        sqlOperator.AppendFormat("[{0}] NOT LIKE '%;#%{1}%;#%'", FieldInfo.InternalName, SqlText(Value.Text));
+                        sqlOperator.AppendFormat("[{0}] NOT LIKE '%;#{1};#%'", FieldInfo.InternalName, SqlText(Value.Text));
                         break;
                     }
 
@@ -158,13 +158,11 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                     {
                         if (FieldRef.LookupId != null && FieldRef.LookupId == true)
                         {
-                            // The multi-value branch uses NOT LIKE, while the single-value branch
-                            // uses LIKE.
-                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%{1}%;#%;#%'" : "[{0}] LIKE '%{1};#%'", FieldInfo.InternalName, SqlText(Value.Text));
+                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%{1}%;#%;#%'" : "[{0}] NOT LIKE '%{1};#%'", FieldInfo.InternalName, SqlText(Value.Text));
                         }
                         else
                         {
-                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] LIKE '[0-9]%;#{1}'", FieldInfo.InternalName, SqlText(Value.Text));
+                            sqlOperator.AppendFormat((FieldInfo.IsMulti) ? "[{0}] NOT LIKE '%;#%[0-9]%;#{1};#%'" : "[{0}] NOT LIKE '[0-9]%;#{1}'", FieldInfo.InternalName, SqlText(Value.Text));
                         }
 
                         break;
