@@ -116,8 +116,8 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         {
             StringBuilder sb = new StringBuilder();
 
-            var cfields = (ViewFields == null ? ListFields : ListFields.Where(f => ViewFields.Fields.Any(x => x.ID == f.Id)));
-            var outputFields = cfields.Select(f => string.Format("[{0}]", f.InternalName)).ToArray();
+            var selectedFields = (ViewFields == null ? ListFields : ListFields.Where(f => ViewFields.Fields.Any(x => x.ID == f.Id)));
+            var outputFields = selectedFields.Select(f => string.Format("[{0}]", f.InternalName)).ToArray();
             var viewFields = (ViewFields == null ? ListFields : ListFields.Where(f => ViewFields.Fields.Any(x => x.ID == f.Id) || (OrderBy != null && OrderBy.FieldRefs.Any(x => x.Name == f.InternalName)))).ToList();
 
             var allFields = (Where == null) ? ListFields : Where.Operators.SelectMany(o => o.UsedFields).Union(viewFields).Where(f => f != null).Distinct().ToList();
@@ -128,21 +128,21 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             var lookupFields = allFields.Where(f => !string.IsNullOrEmpty(f.LookupFieldColumn));
             var personFields = allFields.Where(f => f.Type == SPFieldType.User);
 
-            var viewColumns = new Dictionary<FieldInfo, string>();
-            var whereColumns = new Dictionary<FieldInfo, string>();
+            var lookupApplies = new Dictionary<FieldInfo, string>();
+            var userApplies = new Dictionary<FieldInfo, string>();
 
 
-            var listName = new List<string>();
+            var resultColumns = new List<string>();
 
-            ///ResultTable
+            // ResultTable
 
             foreach (var f in allFields)
             {
                 switch (f.Type)
                 {
-                    case SPFieldType.User: listName.Add(string.Format("[User_{0}].Val [{1}]", f.InternalName, f.InternalName)); break;
-                    case SPFieldType.Lookup: listName.Add(string.Format("[Lookup_{0}].Val [{1}]", f.InternalName, f.InternalName)); break;
-                    default: listName.Add(string.Format("UserData_{0}.[{1}] [{2}]", f.RowOrdinal, f.ColumnName, f.InternalName)); break;
+                    case SPFieldType.User: resultColumns.Add(string.Format("[User_{0}].Val [{1}]", f.InternalName, f.InternalName)); break;
+                    case SPFieldType.Lookup: resultColumns.Add(string.Format("[Lookup_{0}].Val [{1}]", f.InternalName, f.InternalName)); break;
+                    default: resultColumns.Add(string.Format("UserData_{0}.[{1}] [{2}]", f.RowOrdinal, f.ColumnName, f.InternalName)); break;
                 }
             }
 
@@ -153,13 +153,13 @@ namespace SPQueryToSql.ApplicationObjects.CAML
 
                     var fSQL = " OUTER APPLY (SELECT CONVERT(NVARCHAR(10), UserData.tp_Id) + ';#' + CONVERT(NVARCHAR(MAX), UserData.[{2}]) + ';#' FROM [dbo].[AllUserDataJunctions] Junctions (NOLOCK), [dbo].[AllUserData] UserDataLeft (NOLOCK), [dbo].[AllUserData] UserData (NOLOCK) WHERE Junctions.tp_DeleteTransactionId = 0x AND UserDataLeft.tp_DeleteTransactionId = 0x AND UserData.tp_DeleteTransactionId = 0x AND Junctions.tp_IsCurrentVersion = 1 AND UserDataLeft.tp_IsCurrentVersion = 1 AND UserData.tp_IsCurrentVersion = 1 AND Junctions.tp_SourceListId = '{0}' AND Junctions.tp_SourceListId = UserData.tp_ListId AND Junctions.tp_Id = UserData.tp_ID AND Junctions.tp_FieldId = '{1}' AND Junctions.tp_DocId = UserDataLeft.tp_DocId AND UserData_{4}.tp_ID = UserDataLeft.[tp_ID] FOR XML PATH('')) [Lookup_{3}](Val)";
 
-                    viewColumns.Add(f, string.Format(fSQL, f.LookupListId.ToString("B"), f.Id.ToString("B"), f.LookupFieldColumn, f.InternalName, f.RowOrdinal));
+                    lookupApplies.Add(f, string.Format(fSQL, f.LookupListId.ToString("B"), f.Id.ToString("B"), f.LookupFieldColumn, f.InternalName, f.RowOrdinal));
                 }
                 else
                 {
                     var fSQL = " OUTER APPLY (SELECT CONVERT(NVARCHAR(10), UserData.tp_Id) + ';#' + CONVERT(NVARCHAR(MAX), UserData.[{1}]) + ';#' FROM [dbo].[AllUserData] UserData (NOLOCK) WHERE UserData.tp_DeleteTransactionId = 0x  AND UserData.tp_IsCurrentVersion = 1 AND UserData.tp_ListId = '{0}' AND UserData_{4}.[{3}] IS NOT NULL AND UserData_{4}.[{3}] = UserData.[tp_ID]) [Lookup_{2}](Val)";
 
-                    viewColumns.Add(f, string.Format(fSQL, f.LookupListId.ToString("B"), f.LookupFieldColumn, f.InternalName, f.ColumnName, f.RowOrdinal));
+                    lookupApplies.Add(f, string.Format(fSQL, f.LookupListId.ToString("B"), f.LookupFieldColumn, f.InternalName, f.ColumnName, f.RowOrdinal));
                 }
             }
 
@@ -168,17 +168,17 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                 if (f.IsMulti)
                 {
                     var fSQL = " OUTER APPLY (SELECT CONVERT(NVARCHAR(10), j.tp_Id) + ';#' + f.Title + ';#' FROM [dbo].[AllUserData] d (NOLOCK) LEFT JOIN [dbo].[AllUserDataJunctions] j (NOLOCK) ON d.tp_DocId = d.tp_DocId LEFT JOIN (SELECT u.tp_Id, u.tp_SiteID SiteID, u.tp_Title Title FROM [dbo].[UserInfo] u (NOLOCK) WHERE u.tp_SiteID = '{0}' UNION SELECT g.ID, g.SiteID, g.Title Title FROM [dbo].[Groups] g (NOLOCK) WHERE g.[SiteID] = '{0}') F on f.tp_ID = j.tp_Id WHERE j.tp_IsCurrentVersion = 1 AND d.tp_IsCurrentVersion = 1 AND j.tp_FieldId = '{1}' AND j.tp_DocId = d.tp_DocId AND d.tp_RowOrdinal = {3} AND d.tp_Id = UserData_{3}.tp_ID FOR XML PATH('')) [User_{2}](Val)";
-                    whereColumns.Add(f, string.Format(fSQL, f.SiteId.ToString("B"), f.Id.ToString("B"), f.InternalName, f.RowOrdinal));
+                    userApplies.Add(f, string.Format(fSQL, f.SiteId.ToString("B"), f.Id.ToString("B"), f.InternalName, f.RowOrdinal));
                 }
                 else
                 {
                     var fSQL = " OUTER APPLY (SELECT CASE WHEN EXISTS(SELECT TOP 1 1 FROM [dbo].[UserInfo] WHERE [tp_SiteID] = '{0}' AND tp_Id = UserData_{2}.[{3}]) THEN (SELECT TOP 1 CONVERT(NVARCHAR(10), tp_Id) + ';#' + tp_Title + ';#' FROM [dbo].[UserInfo] WHERE [tp_SiteID] = '{0}' AND tp_Id = UserData_{2}.[{3}]) ELSE (SELECT TOP 1 CONVERT(NVARCHAR(10), ID) + ';#' + Title + ';#' FROM [dbo].[Groups] WHERE [SiteId] = '{0}' AND ID = UserData_{2}.[{3}]) END FOR XML PATH('')) [User_{1}](Val)";
-                    whereColumns.Add(f, string.Format(fSQL, f.SiteId.ToString("B"), f.InternalName, f.RowOrdinal, f.ColumnName));
+                    userApplies.Add(f, string.Format(fSQL, f.SiteId.ToString("B"), f.InternalName, f.RowOrdinal, f.ColumnName));
                 }
             }
 
             sb.AppendFormat("WITH ResultTable AS (SELECT ROW_NUMBER() OVER(ORDER BY {1}) AS ROWNUMBER, Docs.[Type] [FSObjType], tp_ModerationStatus [ModerationStatus], CASE WHEN DATALENGTH(Docs.DirName) = 0 THEN Docs.LeafName WHEN DATALENGTH(Docs.LeafName) = 0 THEN Docs.DirName ELSE Docs.DirName + N'/' + Docs.LeafName END  AS FileDirRef, {0} FROM",
-                                string.Join(", ", listName.ToArray()),
+                                string.Join(", ", resultColumns.ToArray()),
                                 (OrderBy == null ? "tp_Ordering" : OrderBy.ToRowNumberSql(ListFields)));
 
             var rows = allFields.Select(f => f.RowOrdinal).Distinct();
@@ -198,14 +198,14 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             sb.AppendFormat(@"INNER JOIN [dbo].[AllDocs] Docs (NOLOCK) ON Docs.Id = UserData_{1}.tp_DocId {2} {3} WHERE Docs.ListId = UserData_{1}.tp_ListId AND UserData_{1}.tp_DeleteTransactionId = 0x AND UserData_{1}.tp_IsCurrent = 1 AND UserData_{1}.tp_ListId = '{0}'",
                 ListId.ToString("B"),
                 rows.Min(),
-                string.Join(Environment.NewLine, whereColumns.Select(x => x.Value).ToArray()),
-                string.Join(Environment.NewLine, viewColumns.Select(x => x.Value).ToArray()));
+                string.Join(Environment.NewLine, userApplies.Select(x => x.Value).ToArray()),
+                string.Join(Environment.NewLine, lookupApplies.Select(x => x.Value).ToArray()));
 
-            var arrow = rows.ToArray();
-            for (var i = 0; i < arrow.Length - 1; i++)
+            var rowArray = rows.ToArray();
+            for (var i = 0; i < rowArray.Length - 1; i++)
             {
-                var r1 = arrow[i];
-                var r2 = arrow[i + 1];
+                var r1 = rowArray[i];
+                var r2 = rowArray[i + 1];
                 sb.AppendFormat(" AND UserData_{0}.tp_ID=UserData_{1}.tp_ID AND UserData_{0}.tp_ListId=UserData_{1}.tp_ListId", r1, r2);
             }
 
@@ -215,7 +215,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                 sb.AppendFormat(" AND UserData_{0}.tp_RowOrdinal = {0}", r);
             }
 
-            sb.AppendFormat(") ");
+            sb.Append(") ");
 
             switch (mode)
             {
@@ -274,7 +274,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                         if (orderFields.Any())
                         {
                             sb.AppendFormat(" ORDER BY {0}",
-                              string.Join(", ", orderFields.Select(f => { return string.Concat(f.Name, (f.Ascending == false ? " DESC" : " ASC")); })));
+                              string.Join(", ", orderFields.Select(f => string.Concat(f.Name, (f.Ascending == false ? " DESC" : " ASC")))));
                         }
                     }
                     break;
@@ -352,9 +352,9 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                             Connection = conn
                         };
 
-                        var esc = command.ExecuteScalar();
+                        var scalar = command.ExecuteScalar();
 
-                        res = esc == null ? 0 : (int)esc;
+                        res = scalar == null ? 0 : (int)scalar;
 
                         conn.Close();
                     }
@@ -390,9 +390,9 @@ namespace SPQueryToSql.ApplicationObjects.CAML
                             Connection = conn
                         };
 
-                        var esc = command.ExecuteScalar();
+                        var scalar = command.ExecuteScalar();
 
-                        res = esc == null ? 0 : (int)esc;
+                        res = scalar == null ? 0 : (int)scalar;
 
                         conn.Close();
                     }
