@@ -144,7 +144,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>Result of SQL execution</returns>
         public static DataTable ToDataTable(this SPList list, SPView view)
         {
-            return list.ToDataTable(view, 0, (uint)view.RowLimit);
+            return list.ToDataTable(view, 0, view.RowLimit);
         }
 
         /// <summary>
@@ -263,7 +263,7 @@ namespace SPQueryToSql.Extensions
         /// <returns>List of items parsed of an SPList filtered by an SPQuery</returns>
         public static IEnumerable<T> ToEntityList<T>(this SPList list, SPView view)
         {
-            return list.ToEntityList<T>(view, 0, (uint)view.RowLimit);
+            return list.ToEntityList<T>(view, 0, view.RowLimit);
         }
         #endregion
         #endregion
@@ -287,10 +287,10 @@ namespace SPQueryToSql.Extensions
             XElement xElement = XElement.Parse("<ViewFields>" + queryFields + "</ViewFields>");
 
             IEnumerable<string> fieldsByName = xElement.Elements().Where(e => e.Attribute("Name") != null).Select(x => x.Attribute("Name").Value);
-            List<Guid> fiedlsById = xElement.Elements().Where(e => e.Attribute("ID") != null && e.Attribute("Name") == null).Select(x => new Guid(x.Attribute("ID").Value)).ToList();
+            List<Guid> fieldsById = xElement.Elements().Where(e => e.Attribute("ID") != null && e.Attribute("Name") == null).Select(x => new Guid(x.Attribute("ID").Value)).ToList();
 
 
-            return fields.Where(f => fiedlsById.Contains(f.Id) || fieldsByName.Contains(f.InternalName));
+            return fields.Where(f => fieldsById.Contains(f.Id) || fieldsByName.Contains(f.InternalName));
         }
         #endregion
 

@@ -40,7 +40,7 @@ namespace SPQueryToSql.Extensions
 
                             SqlCommand command = new SqlCommand(sql)
                             {
-                                CommandType = System.Data.CommandType.Text,
+                                CommandType = CommandType.Text,
                                 Connection = connection
                             };
                             var r = command.ExecuteScalar();
@@ -80,7 +80,7 @@ namespace SPQueryToSql.Extensions
 
                             SqlCommand command = new SqlCommand(sql)
                             {
-                                CommandType = System.Data.CommandType.Text,
+                                CommandType = CommandType.Text,
                                 Connection = connection
                             };
                             var r = command.ExecuteScalar();

@@ -20,9 +20,7 @@ namespace SPQueryToSql.Extensions
         {
             var attr = element.Attribute(attributeName);
 
-            var value = attr != null ? attr.Value : defaultValue;
-
-            return value;
+            return attr != null ? attr.Value : defaultValue;
         }
         #endregion
 
@@ -38,9 +36,7 @@ namespace SPQueryToSql.Extensions
         {
             var attr = element.Attribute(attributeName);
 
-            var value = attr != null ? attr.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) : defaultValue;
-
-            return value;
+            return attr != null ? attr.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) : defaultValue;
         }
         #endregion
 
@@ -55,9 +51,7 @@ namespace SPQueryToSql.Extensions
         {
             var attr = element.Attribute(attributeName);
 
-            var value = attr != null ? (bool?)attr.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) : (bool?)null;
-
-            return value;
+            return attr != null ? attr.Value.Equals("TRUE", StringComparison.InvariantCultureIgnoreCase) : (bool?)null;
         }
         #endregion
 
@@ -73,9 +67,7 @@ namespace SPQueryToSql.Extensions
         {
             var attr = element.Attribute(attributeName);
 
-            var value = attr != null ? new Guid(attr.Value) : defaultValue;
-
-            return value;
+            return attr != null ? new Guid(attr.Value) : defaultValue;
         }
         #endregion
 
