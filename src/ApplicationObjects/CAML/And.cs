@@ -103,7 +103,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
       var sb = new StringBuilder();
 
       for (var i = 0; i < tabQnt; i++)
-        sb.Append("    ");
+        sb.Append(this.tab);
 
       sb.Append("<And>");
       sb.Append(Environment.NewLine);
@@ -114,7 +114,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
       }
 
       for (var i = 0; i < tabQnt; i++)
-        sb.Append("    ");
+        sb.Append(this.tab);
 
       sb.Append("</And>");
       sb.Append(Environment.NewLine);
@@ -133,7 +133,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
       var sb = new StringBuilder();
 
       // A single child is returned as is, without parentheses. An And with no recognised children
-      // makes First() throw InvalidOperationException.
+      // makes Last() throw InvalidOperationException.
       if (this.Operators.Count == 1)
       {
         sb.Append(this.Operators.First().ToSql(query));

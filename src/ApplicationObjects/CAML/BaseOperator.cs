@@ -110,9 +110,9 @@ namespace SPQueryToSql.ApplicationObjects.CAML
       if (xFieldRef != null)
         this.FieldRef = new FieldRef(xFieldRef);
 
-      var xProperty = element.Element("Value");
-      if (xProperty != null)
-        this.Value = new Value(xProperty);
+      var xValue = element.Element("Value");
+      if (xValue != null)
+        this.Value = new Value(xValue);
 
       // Name takes precedence over ID, and both match case-insensitively or exactly. If nothing
       // matches, FieldInfo stays null.
@@ -135,12 +135,12 @@ namespace SPQueryToSql.ApplicationObjects.CAML
       var sb = new StringBuilder();
 
       for (var i = 0; i < tabQnt; i++)
-        sb.Append("    ");
+        sb.Append(this.tab);
 
       sb.AppendFormat("<{0}>{1}{2}{3}", this.CAMLElementName, Environment.NewLine, this.FieldRef.ToString(tabQnt + 1), this.Value == null ? string.Empty : this.Value.ToString(tabQnt + 1));
 
       for (var i = 0; i < tabQnt; i++)
-        sb.Append("    ");
+        sb.Append(this.tab);
 
       sb.AppendFormat("</{0}>{1}", this.CAMLElementName, Environment.NewLine);
 

@@ -18,8 +18,8 @@ namespace SPQueryToSql.ApplicationObjects.CAML
         /// </summary>
         private List<BaseOperator> _operators;
         /// <summary>
-        /// The list keeps the child elements in document order. ToSql depends on that order to pick
-        /// the first and the last child.
+        /// The list keeps the child elements in document order, and ToSql joins them in that
+        /// order.
         /// </summary>
         public List<BaseOperator> Operators
         {
@@ -202,7 +202,7 @@ namespace SPQueryToSql.ApplicationObjects.CAML
             StringBuilder sqlOperator = new StringBuilder();
 
             // With one child, its clause is returned without parentheses. With no children,
-            // First() throws.
+            // Last() throws.
             if (Operators.Count == 1)
             {
                 sqlOperator.Append(Operators.First().ToSql(query));
