@@ -85,11 +85,6 @@ namespace Microsoft.SharePoint
                 throw new ArgumentException("The list " + uniqueID + " does not exist in this web.");
             return list;
         }
-
-        public SPList this[Guid uniqueID]
-        {
-            get { return this.GetList(uniqueID, true); }
-        }
     }
 
     /// <summary>
